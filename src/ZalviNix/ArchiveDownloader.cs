@@ -23,13 +23,13 @@ namespace ZalviNix {
 
     public async Task DownloadAndExtractAsync(CancellationToken ct = default)
     {
-        // 1. Создаём папку, если её нет
+        // Создаём папку, если её нет
         Directory.CreateDirectory(targetDirectory);
 
-        // 2. Путь временного zip-файла
+        // Путь временного zip-файла
         string tempZipPath = Path.Combine(targetDirectory, "update.zip");
 
-        // 3. Скачивание файла
+        // Скачивание файла
         using (var response = await Http.GetAsync(
                    url, HttpCompletionOption.ResponseHeadersRead, ct))
         {
@@ -68,14 +68,14 @@ namespace ZalviNix {
             }
         }
 
-        // 4. Распаковка архива
+        // Распаковка архива
         progressCallback?.Invoke(0.9);
 
         ZipFile.ExtractToDirectory(tempZipPath, targetDirectory, overwriteFiles: true);
 
         progressCallback?.Invoke(1.0);
 
-        // 5. Удаляем временный zip
+        // Удаляем временный zip
         try
         {
             File.Delete(tempZipPath);

@@ -35,12 +35,12 @@ namespace ZalviNix
                     SetStatus("Подключение к серверу обновлений...");
                     SetIndeterminate(true);
 
-                    // 1. Читаем локальную версию
+                    // Читаем локальную версию
                     string currentVersion = "";
                     if (File.Exists(versionFile))
                         currentVersion = File.ReadAllText(versionFile, Encoding.UTF8).Trim();
 
-                    // 2. Загружаем XML
+                    // Загружаем XML
                     var xmlContent = await _http.GetStringAsync(
                         "https://updates.example/releases/lastest/launcher-update.xml");
 
@@ -54,7 +54,7 @@ namespace ZalviNix
 
                     SetUrl($"Версия: {currentVersion} → {version}");
 
-                    // 3. Проверяем актуальность
+                    // Проверяем актуальность
                     if (currentVersion == version && !string.IsNullOrWhiteSpace(currentVersion))
                     {
                         SetStatus("Последняя версия установлена. Запуск...");
@@ -65,14 +65,14 @@ namespace ZalviNix
                         break;
                     }
 
-                    // 4. Скачиваем обновление
+                    // Скачиваем обновление
                     SetStatus("Скачивание обновления...");
                     SetIndeterminate(false);
                     SetProgress(0);
 
                     var cts = new System.Threading.CancellationTokenSource();
 
-                    // 5. Вызываем скачивание + скачивание в папку launcher
+                    // Скачиваем и распаковываем в папку launcher
                     var dl = new ArchiveDownloader(url, launcherDir);
 
                     dl.progressCallback += (progress) =>
@@ -86,7 +86,7 @@ namespace ZalviNix
 
                     await dl.DownloadAndExtractAsync(cts.Token);
 
-                    // 7. Сохраняем новую версию
+                    // Сохраняем новую версию
                     File.WriteAllText(versionFile, version, Encoding.UTF8);
 
                     SetStatus("Обновление завершено. Запуск...");
