@@ -79,8 +79,7 @@ namespace ZalviNix
                     {
                         Dispatcher.Invoke(() =>
                         {
-                            double vis = progress * 100;
-                            SetProgress(vis);
+                            SetProgress(progress * 100);
                         });
                     };
 
@@ -135,8 +134,7 @@ namespace ZalviNix
                 PercentRun.Text = $"{v:F0}%";
 
                 double maxWidth = 1044; // ширина контейнера для прогресса
-                double newWidth = (v / 100.0) * maxWidth;
-                ProgressFill.Width = newWidth;
+                ProgressFill.Width = (v / 100.0) * maxWidth;
             });
         }
 
